@@ -1,0 +1,73 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Folders;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Time;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar;
+
+public class ExchangeCalendarDayViewLoader(
+    ITimelineEntityFactory timelineEntityFactory,
+    Office365Credentials credentials,
+    Office365CalendarService office365CalenderService,
+    IPE iIpe,
+    GlobalAppSettings globalAppSettings) : IDayViewLoader
+{
+    private readonly ITimelineEntityFactory timelineEntityFactory = timelineEntityFactory;
+    private readonly Office365CalendarService office365CalenderService = office365CalenderService;
+    private readonly Office365Credentials credentials = credentials;
+    private readonly IPE iIpe = iIpe;
+    private readonly GlobalAppSettings globalAppSettings = globalAppSettings;
+
+    public void BeginLoad(
+        Dictionary<Timeline, object> timelinesWithTimestamps,
+        DateTime fromLocalTime,
+        DateTime toLocalTime,
+        Action<Dictionary<Timeline, DayViewLoadResult>, Exception> onLoadComplete)
+    {
+        ThreadHelper.QueueUserWorkItem(() =>
+        {
+            try
+            {
+                Timeline timeline = timelinesWithTimestamps.Keys.First();
+
+                Activity[] activities = office365CalenderService
+                    .GetActivitysForDayRange(
+                        (int)(fromLocalTime.ToUniversalTime() - DateTime.UnixEpoch).TotalDays,
+                        (int)(toLocalTime.ToUniversalTime() - DateTime.UnixEpoch).TotalDays,
+                        new DayStartShift(TimeSpan.Zero),
+                        new Office365Credentials
+                        {
+                            ClientId = globalAppSettings.CalendarApp.ClientId,
+                            Scope = globalAppSettings.CalendarApp.Scope
+                        },
+                        () => timelineEntityFactory.Create<Group>(timeline),
+                        () => timelineEntityFactory.Create<Activity>(timeline))
+                    .ToArray();
+
+                onLoadComplete(
+                    timelinesWithTimestamps.Keys.ToDictionary(
+                        a => a,
+                        a => new DayViewLoadResult(activities, [], null)),
+                    null);
+            }
+            catch (Exception ex)
+            {
+                onLoadComplete(
+                    timelinesWithTimestamps.Keys.ToDictionary(
+                        a => a,
+                        a => (DayViewLoadResult?)null),
+                    ex);
+            }
+        });
+    }
+}

@@ -1,0 +1,12 @@
+using Microsoft.Extensions.DependencyInjection;
+
+namespace ClientPlugins.Timelines.OutlookCalendar;
+
+public class OutlookCalendarPluginServiceConfigurator : ManicTime.IServiceConfigurator
+{
+    public void ConfigureServices(IServiceCollection services)
+    {
+        services.AddSingleton<OutlookCalendarDayViewLoader>();
+        services.AddSingleton<OutlookCalendarActivityFetcher>();
+    }
+}
