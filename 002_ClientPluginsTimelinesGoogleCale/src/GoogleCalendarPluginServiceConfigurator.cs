@@ -1,4 +1,4 @@
-using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -19,5 +19,6 @@ public class GoogleCalendarPluginServiceConfigurator : IServiceConfigurator
         services.AddSingleton<GoogleCalendarDayViewLoader>();
         services.AddSingleton<GoogleCalendarImporter>();
         services.AddSingleton<GoogleCalendarActivityFetcher>();
+        services.AddTransient<Wizard.AddGoogleCalendarTimelineViewModel>();
     }
 }

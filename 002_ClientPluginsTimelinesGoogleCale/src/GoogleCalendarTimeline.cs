@@ -1,6 +1,3 @@
-using Finkit.ManicTime.Client.Main.Api;
-using Finkit.ManicTime.Client.Main.Framework;
-using Finkit.ManicTime.Client.Main.Framework.Layouts;
 using Finkit.ManicTime.Plugins.Timelines;
 using System;
 
@@ -10,14 +7,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar
     {
         public int GroupColor
         {
-            get => GetPropertyValueOrDefault<int>(StringLookup.LookupString(5711));
-            set => Properties[StringLookup.LookupString(5996)] = value;
+            get => GetPropertyValueOrDefault<int>(StringTable.GetString(5711));
+            set => Properties[StringTable.GetString(5996)] = value;
         }
 
         public string[] CalendarsToShow
         {
-            get => GetPropertyValueOrDefault<string[]>(StringLookup.LookupString(6104));
-            set => Properties[StringLookup.LookupString(6128)] = value;
+            get => GetPropertyValueOrDefault<string[]>(StringTable.GetString(6104));
+            set => Properties[StringTable.GetString(6128)] = value;
         }
 
         public GoogleCalendarTimeline(TimelineType timelineType, string typeName,

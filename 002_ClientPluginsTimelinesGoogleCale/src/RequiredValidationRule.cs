@@ -7,14 +7,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar
     {
         public override ValidationResult Validate(object value, CultureInfo cultureInfo)
         {
-            ValidationResult result = new ValidationResult(ArrayStore.GetInt32(2) != 0, null);
+            ValidationResult result = new ValidationResult(ConstantTable.GetInt(2) != 0, null);
             if (value == null)
             {
                 value = string.Empty;
             }
-            if ((value).ToString().Length <= ArrayStore.GetInt32(3))
+            if ((value).ToString().Length <= ConstantTable.GetInt(3))
             {
-                result = new ValidationResult(ArrayStore.GetInt32(3) != 0, StringLookup.LookupString(5612));
+                result = new ValidationResult(ConstantTable.GetInt(3) != 0, StringTable.GetString(5612));
             }
             return result;
         }

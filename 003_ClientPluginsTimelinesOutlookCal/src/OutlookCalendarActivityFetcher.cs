@@ -34,10 +34,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 				Activity[] events = OutlookCalendarImporter.GetEvents(
 					outlookCalendarTimeline.OutlookCalendars,
 					outlookCalendarTimeline.UseCategories,
-					GetGroup: () => timelineEntityFactory.Create<Group>(timeline),
-					GetActivity: () => timelineEntityFactory.Create<Activity>(timeline),
-					startLocalDateTime: WindowsDayStartShiftHelper.AsStartDateTime(currentDate, dayStartShift),
-					endLocalDateTime: WindowsDayStartShiftHelper.AsEndDateTime(currentDate, dayStartShift),
+					getNewGroup: () => timelineEntityFactory.Create<Group>(timeline),
+					getNewActivity: () => timelineEntityFactory.Create<Activity>(timeline),
+					from: WindowsDayStartShiftHelper.AsStartDateTime(currentDate, dayStartShift),
+					to: WindowsDayStartShiftHelper.AsEndDateTime(currentDate, dayStartShift),
 					dayStartShift: dayStartShift
 				);
 

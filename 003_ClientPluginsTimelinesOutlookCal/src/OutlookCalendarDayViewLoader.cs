@@ -43,10 +43,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 							Activity[] events = OutlookCalendarImporter.GetEvents(
 								outlookTimeline.OutlookCalendars,
 								outlookTimeline.UseCategories,
-								GetGroup: () => timelineEntityFactory.Create<Group>(timeline),
-								GetActivity: () => timelineEntityFactory.Create<Activity>(timeline),
-								startLocalDateTime: fromLocalTime,
-								endLocalDateTime: toLocalTime,
+								getNewGroup: () => timelineEntityFactory.Create<Group>(timeline),
+								getNewActivity: () => timelineEntityFactory.Create<Activity>(timeline),
+								from: fromLocalTime,
+								to: toLocalTime,
 								dayStartShift: dayStartShift
 							);
 

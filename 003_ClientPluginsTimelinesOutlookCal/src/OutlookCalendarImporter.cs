@@ -94,7 +94,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     object oItems = GetProperty(oFolder, "Items", BindingFlags.InvokeMethod);
 
                     GetProperty(oItems, "Sort", BindingFlags.InvokeMethod, "[Start]", false);
-                    GetProperty(oItems, StringLookup.Get(27470), (BindingFlags)ConstantTable.GetInt(77), true);
+                    GetProperty(oItems, StringTable.GetString(27470), (BindingFlags)ConstantTable.GetInt(77), true);
 
                     Group group = getNewGroup();
                     group.DisplayName = outlookCalendar.Name;
@@ -120,8 +120,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             string activityName = GetProperty(oItemFilteredByDate, "Subject", BindingFlags.GetProperty).ToString();
 
                             string body = GetProperty(oItemFilteredByDate, "Body", BindingFlags.GetProperty).ToString();
-                            string nameSuffix = GetProperty(oItemFilteredByDate, StringLookup.Get(27248), BindingFlags.GetProperty).ToString();
-                            string itemId = GetProperty(oItemFilteredByDate, StringLookup.Get(27640), BindingFlags.GetProperty).ToString();
+                            string nameSuffix = GetProperty(oItemFilteredByDate, StringTable.GetString(27248), BindingFlags.GetProperty).ToString();
+                            string itemId = GetProperty(oItemFilteredByDate, StringTable.GetString(27640), BindingFlags.GetProperty).ToString();
                             string location = GetProperty(oItemFilteredByDate, "Location", BindingFlags.GetProperty).ToString();
 
                             var res = getNewActivity();
@@ -209,7 +209,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                 outlookApp = Activator.CreateInstance(type);
 
-                object calendarsObj = GetProperty(outlookApp, StringLookup.Get(28083), BindingFlags.GetProperty);
+                object calendarsObj = GetProperty(outlookApp, StringTable.GetString(28083), BindingFlags.GetProperty);
 
                 var getAllFolders = GetProperty(calendarsObj, "Folders", BindingFlags.GetProperty);
                 var retList = new List<OutlookCalendarFolder>();

@@ -1,10 +1,12 @@
+using System;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
-using Finkit.ManicTime.Plugins.Browsers;
-using Finkit.ManicTime.Plugins.Categories;
-using Finkit.ManicTime.Plugins.Storage;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 namespace ClientPlugins.Timelines.OutlookCalendar
 {
     [Plugin]
@@ -13,5 +15,39 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         private const string SettingsConstName = "ManicTime.Plugin.OutlookCalendar.Name";
         public const string SourceTypeName = "ManicTime/OutlookCalendar";
         public const string TimelineTypeName = "ManicTime/OutlookCalendar";
+
+        public OutlookCalendarPlugin(
+            ITranslator translator,
+            ITimelineTypeRegistry timelineTypeRegistry,
+            ISourceTypeRegistry sourceTypeRegistry,
+            PluginContext pluginContext,
+            OutlookCalendarDayViewLoader loader,
+            Func<AddOutlookCalendarSourceTimelineViewModel> createAddOutlookCalendarSourceTimelineViewModel,
+            OutlookCalendarActivityFetcher outlookCalendarActivityFetcher)
+        {
+            var timelineType = new TimelineType(
+                        pluginContext.Spec,
+                        name: TimelineTypeName,
+                        getDefaultDisplayName: () => translator.GetTranslation(SettingsConstName))
+                    .WithAllowMultipleInstances(true);
+
+            timelineTypeRegistry.RegisterTimelineFactory(
+                TimelineTypeName,
+                () => new OutlookCalendarTimeline(
+                    timelineType: timelineType,
+                    typeName: TimelineTypeName,
+                    genericTypeName: "Customizable.Main.CalendarTimeline",
+                    getDefaultDisplayName: t => t.TimelineType.GetDefaultDisplayName()));
+
+            timelineTypeRegistry.RegisterTimeline(timelineType);
+
+            sourceTypeRegistry.RegisterDayViewLoader(SourceTypeName, loader);
+            sourceTypeRegistry.RegisterAddTimelineViewModelFactory(SourceTypeName, createAddOutlookCalendarSourceTimelineViewModel);
+            sourceTypeRegistry.RegisterActivityFetcher(SourceTypeName, outlookCalendarActivityFetcher);
+            sourceTypeRegistry.RegisterSourceType(new SourceType(
+                name: SourceTypeName,
+                getAddTimelineDisplayName: () => translator.GetTranslation(SettingsConstName),
+                maxTimelineCount: 4));
+        }
     }
 }

@@ -8,5 +8,6 @@ public class OutlookCalendarPluginServiceConfigurator : ManicTime.IServiceConfig
     {
         services.AddSingleton<OutlookCalendarDayViewLoader>();
         services.AddSingleton<OutlookCalendarActivityFetcher>();
+        services.AddTransient<Wizard.AddOutlookCalendarSourceTimelineViewModel>();
     }
 }

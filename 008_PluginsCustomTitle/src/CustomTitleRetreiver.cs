@@ -1,5 +1,3 @@
-using Finkit.ManicTime.Client.Shared;
-using Finkit.ManicTime.Shared.Extensions;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Logging;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;

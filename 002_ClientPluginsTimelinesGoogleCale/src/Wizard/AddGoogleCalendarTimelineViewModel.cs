@@ -1,13 +1,12 @@
 using System.Linq;
 using System.Windows;
-using Oblatix.ManicTime.Client.Configuration;
-using Oblatix.ManicTime.Client.Main.Views;
-using Oblatix.ManicTime.Client.Views;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Common.Core;
-using Oblatix.ManicTime.Common.Localization;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Core;
+using Finkit.ManicTime.Common.Localization;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Helpers;
 using Google;
 using Google.Apis.Auth.OAuth2;
 using System.Threading;
@@ -229,10 +228,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             {
                 if (_credential == null)
                     return false;
-                timeline = (GoogleCalendarTimeline)_timelineFactory.Create("GoogleCalendar", "Customizable.Main.CalendarTimeline");
+                timeline = (GoogleCalendarTimeline)_timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, "Customizable.Main.CalendarTimeline");
                 timeline.TimelineKey = SecretId;
                 timeline.SourceAddress = "";
-                timeline.SourceTypeName = "GoogleCalendar";
+                timeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
             }
             else
             {

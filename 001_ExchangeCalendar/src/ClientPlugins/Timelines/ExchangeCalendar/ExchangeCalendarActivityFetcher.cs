@@ -8,6 +8,7 @@ using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using Finkit.ManicTime.Shared.Time;
 
@@ -43,21 +44,22 @@ public class ExchangeCalendarActivityFetcher :  IActivityFetcher
         string query,
         DefaultNodeBehavior defaultNodeBehavior)
     {
-        Office365Credentials? office365Credentials = new()
-        {
-            ClientId = globalAppSettings.CalendarApp.ClientId,
-            Scope = globalAppSettings.CalendarApp.Scope,
-        };
-        DayStartShift dayStartShift = new DayStartShift(TimeSpan.Zero);
+        var exchangeTimeline = (ExchangeCalendarTimeline)timeline;
+        if (exchangeTimeline.AccessToken != null)
+            credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
+        DayStartShift dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShift();
 
-        foreach (Activity? activity in office365CalenderService
-            .GetActivitysForDayRange(
-                startDate,
-                endDate,
-                dayStartShift,
-                office365Credentials,
+        for (int date = startDate; date <= endDate; date++)
+        foreach (Activity? activity in ExchangeCalendarImporter
+            .GetEvents(
+                exchangeTimeline,
                 () => timelineEntityFactory.Create<Group>(timeline),
-                () => timelineEntityFactory.Create<Activity>(timeline))
+                () => timelineEntityFactory.Create<Activity>(timeline),
+                date.AsStartDateTime(dayStartShift),
+                date.AsEndDateTime(dayStartShift),
+                office365CalenderService,
+                iIpe.DOrNull,
+                dayStartShift)
             .OrderBy(a => a.EndTime))
         {
             yield return activity;

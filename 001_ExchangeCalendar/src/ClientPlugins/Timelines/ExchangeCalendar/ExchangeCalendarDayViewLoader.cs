@@ -40,19 +40,19 @@ public class ExchangeCalendarDayViewLoader(
             {
                 Timeline timeline = timelinesWithTimestamps.Keys.First();
 
-                Activity[] activities = office365CalenderService
-                    .GetActivitysForDayRange(
-                        (int)(fromLocalTime.ToUniversalTime() - DateTime.UnixEpoch).TotalDays,
-                        (int)(toLocalTime.ToUniversalTime() - DateTime.UnixEpoch).TotalDays,
-                        new DayStartShift(TimeSpan.Zero),
-                        new Office365Credentials
-                        {
-                            ClientId = globalAppSettings.CalendarApp.ClientId,
-                            Scope = globalAppSettings.CalendarApp.Scope
-                        },
-                        () => timelineEntityFactory.Create<Group>(timeline),
-                        () => timelineEntityFactory.Create<Activity>(timeline))
-                    .ToArray();
+                var exchangeTimeline = (ExchangeCalendarTimeline)timeline;
+                if (exchangeTimeline.AccessToken != null)
+                    credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
+
+                Activity[] activities = ExchangeCalendarImporter.GetEvents(
+                    exchangeTimeline,
+                    () => timelineEntityFactory.Create<Group>(timeline),
+                    () => timelineEntityFactory.Create<Activity>(timeline),
+                    fromLocalTime,
+                    toLocalTime,
+                    office365CalenderService,
+                    iIpe.DOrNull,
+                    globalAppSettings.GetSnapshot().GetDayStartShift());
 
                 onLoadComplete(
                     timelinesWithTimestamps.Keys.ToDictionary(

@@ -34,8 +34,8 @@ public static class ExchangeCalendarImporter
                 var calendarItems = ExchangeCalendarService.GetCalendarItems(
                     username: (string)usernameObj,
                     password: decryptPassword((string)passwordObj),
-                    startsBeforeMax: from.AddDays(1),
-                    endsAfterMin: to.AddDays(1));
+                    from: from,
+                    to: to);
 
                 return GetEvents(
                     getNewActivity,
@@ -50,7 +50,7 @@ public static class ExchangeCalendarImporter
         if (timeline.AccessToken is not null)
         {
             var calendarsWithItems = office365CalenderService
-                .GetSelectedCalendarsWithItems(from.AddDays(1), to.AddDays(1), timeline)
+                .GetSelectedCalendarsWithItems(from.AddDays(-1), to.AddDays(1), timeline)
                 .ToArrayAsync().Result;
 
             var timezoneSetting = office365CalenderService.GetTimezoneSetting(timeline).Result;

@@ -1,6 +1,4 @@
-using Finkit.ManicTime.Client.ActivityTimelines;
 using Finkit.ManicTime.Client.Plugins;
-using Finkit.ManicTime.Client.Utilities;
 using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins;
@@ -39,8 +37,8 @@ public class ExchangeCalendarPlugin
             "ManicTime/ExchangeCalendar",
             () => new ExchangeCalendarTimeline(
                 timelineType: timelineType,
-                source: "ManicTime/ExchangeCalendar",
-                defaultDisplayName: "Exchange",
+                typeName: "ManicTime/ExchangeCalendar",
+                genericTypeName: "Exchange",
                 getDefaultDisplayName: t => t.TimelineType.GetDefaultDisplayName()));
 
         timelineTypeRegistry.RegisterTimeline(timelineType);

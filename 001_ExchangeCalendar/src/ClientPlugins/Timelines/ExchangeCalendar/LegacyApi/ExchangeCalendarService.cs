@@ -21,7 +21,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
                     }
                 }
             };
-            var address = new EndpointAddress(new Uri("https://exchangemail.example/EWS/exchange.asmx"));
+            var address = new EndpointAddress(new Uri(Environment.GetEnvironmentVariable("EWS_URL") ?? "https://exchangemail.example/EWS/exchange.asmx"));
 
 
             var client = new ExchangeServicePortTypeClient(binding, address);

@@ -210,9 +210,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 if (State.EditedTimeline == null)
                 {
                     // Create a new timeline
-                    timeline = (ExchangeCalendarTimeline)_timelineFactory.Create(nameof(ExchangeCalendarTimeline), nameof(ExchangeCalendarTimeline));
+                    timeline = (ExchangeCalendarTimeline)_timelineFactory.Create(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, nameof(ExchangeCalendarTimeline));
 
-                    timeline.SourceTypeName = nameof(ExchangeCalendarTimeline);
+                    timeline.SourceTypeName = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
                 }
                 else
                 {
