@@ -75,7 +75,7 @@ switch (verb)
         };
         var document = host.Services.GetServices<IDocumentRetreiver>()
             .OrderBy(r => r.GetType().GetCustomAttribute<DocumentRetreiverAttribute>()?.CallOrder ?? 0)
-            .Select(r => r.GetDocument(application))
+            .Select(r => AskRetriever(r, application))
             .FirstOrDefault(d => d != null);
         Console.WriteLine(document == null ? "no document" : $"{document.DocumentType}: {document.DocumentGroupName} | {document.DocumentName}");
         return 0;
@@ -98,6 +98,20 @@ switch (verb)
         Console.WriteLine("Usage: host plugins | dayview TIMELINE.json FROM [TO] | activities TIMELINE.json FROMDATE TODATE |\n" +
                           "       document PROCESS \"WINDOW TITLE\" [PROCESSID] [PRODUCTMAJOR] | mtc COMMAND ARGS...");
         return 2;
+}
+
+// Like the tracker, a retriever that fails is logged and passed over.
+static DocumentInfo AskRetriever(IDocumentRetreiver retriever, ApplicationInfo application)
+{
+    try
+    {
+        return retriever.GetDocument(application);
+    }
+    catch (Exception e)
+    {
+        Console.Error.WriteLine($"{retriever.GetType().Name} failed: {e.GetBaseException().Message}");
+        return null;
+    }
 }
 
 static void Print(IEnumerable<Activity> activities)
