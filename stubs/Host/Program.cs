@@ -83,7 +83,7 @@ switch (verb)
 
     case "mtc":
     {
-        var commandType = PluginHost.LoadableTypes(typeof(PluginHost).Assembly).Concat(PluginHost.LoadableTypes(typeof(ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarPlugin).Assembly))
+        var commandType = PluginHost.LoadableTypes(typeof(ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarPlugin).Assembly)
             .FirstOrDefault(t => typeof(ICommand).IsAssignableFrom(t) && string.Equals(t.Name, args[1] + "Command", StringComparison.OrdinalIgnoreCase));
         if (commandType == null)
         {
