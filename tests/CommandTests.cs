@@ -60,6 +60,13 @@ public class CommandTests
         Assert.True(File.Exists(Path.Combine(screenshots, "2026-03-10", "a.jpg")));
         Assert.True(File.Exists(Path.Combine(screenshots, "2026-03-11", "b.jpg")));
         Assert.Contains(screenshots, File.ReadAllText(Path.Combine(data, "Restore.json")));
+
+        // A second restore into the same folder succeeds too, keeping the databases that both runs replaced.
+        Assert.Equal(0, Run<RestoreCommand>([backup, "/d:" + data, "/ssd:" + screenshots]));
+        Assert.Equal("backup core", ReadDatabase(Path.Combine(data, "ManicTimeCore.db")));
+        var replaced = Directory.GetFiles(data, "ManicTimeCore.db.*.old").Select(f => ReadDatabase(f)).Order();
+        Assert.Equal(["backup core", "current"], replaced);
+        Assert.Single(Directory.GetFiles(data, "ManicTimeReports.db.*.old"));
     }
 
     [Fact]

@@ -51,7 +51,8 @@ namespace Finkit.ManicTime.Shared
         public static readonly string[] CommonStartsWithArguments = ["/d:", "/t:", "/w:", "/c:", "/ca:"];
     }
 
-    /// <summary>The databases a command works on: /d: names the data folder, /t: the folder for temporary files.</summary>
+    /// <summary>The databases a command works on: /d: names the data folder, /t: the folder for temporary files,
+    /// where each run's temporary database names carry that run's time stamp.</summary>
     public class CommandExecutionContext
     {
         public const string DatabaseFileName = "ManicTimeCore.db";
@@ -62,15 +63,18 @@ namespace Finkit.ManicTime.Shared
             DatabaseDirectory = Value(args, "/d:") ?? defaultDataDirectory;
             TemporaryDirectory = Value(args, "/t:") ?? DatabaseDirectory;
             CancellationToken = cancellationToken;
+            runStamp = DateTime.Now.ToString("yyyyMMddHHmmssfffffff");
         }
+
+        private readonly string runStamp;
 
         public string DatabaseDirectory { get; }
         public string TemporaryDirectory { get; }
         public CancellationToken CancellationToken { get; }
         public string DatabasePath => Path.Combine(DatabaseDirectory, DatabaseFileName);
         public string ReportsDatabasePath => Path.Combine(DatabaseDirectory, ReportsDatabaseFileName);
-        public string TemporaryDatabasePath => Path.Combine(TemporaryDirectory, DatabaseFileName + ".old");
-        public string TemporaryReportsDatabasePath => Path.Combine(TemporaryDirectory, ReportsDatabaseFileName + ".old");
+        public string TemporaryDatabasePath => Path.Combine(TemporaryDirectory, $"{DatabaseFileName}.{runStamp}.old");
+        public string TemporaryReportsDatabasePath => Path.Combine(TemporaryDirectory, $"{ReportsDatabaseFileName}.{runStamp}.old");
         public bool DatabaseExists => File.Exists(DatabasePath);
         public bool ReportsDatabaseExists => File.Exists(ReportsDatabasePath);
 
