@@ -63,10 +63,10 @@ public class CommandTests
 
         // A second restore into the same folder succeeds too, keeping the databases that both runs replaced.
         Assert.Equal(0, Run<RestoreCommand>([backup, "/d:" + data, "/ssd:" + screenshots]));
-        Assert.Equal("backup core", ReadDatabase(Path.Combine(data, "ManicTimeCore.db")));
-        var replaced = Directory.GetFiles(data, "ManicTimeCore.db.*.old").Select(f => ReadDatabase(f)).Order();
+        Assert.Equal("backup core", ReadDatabase(Path.Combine(data, CommandExecutionContext.DatabaseFileName)));
+        var replaced = Directory.GetFiles(data, CommandExecutionContext.DatabaseFileName + ".*.old").Select(f => ReadDatabase(f)).Order();
         Assert.Equal(["backup core", "current"], replaced);
-        Assert.Single(Directory.GetFiles(data, "ManicTimeReports.db.*.old"));
+        Assert.Single(Directory.GetFiles(data, CommandExecutionContext.ReportsDatabaseFileName + ".*.old"));
     }
 
     [Fact]
