@@ -67,6 +67,11 @@ public class CommandTests
         var replaced = Directory.GetFiles(data, CommandExecutionContext.DatabaseFileName + ".*.old").Select(f => ReadDatabase(f)).Order();
         Assert.Equal(["backup core", "current"], replaced);
         Assert.Single(Directory.GetFiles(data, CommandExecutionContext.ReportsDatabaseFileName + ".*.old"));
+
+        // A data folder without databases yet takes the backup's.
+        var empty = Directory.CreateDirectory(Path.Combine(dir, "empty")).FullName;
+        Assert.Equal(0, Run<RestoreCommand>([backup, "/d:" + empty]));
+        Assert.Equal("backup core", ReadDatabase(Path.Combine(empty, CommandExecutionContext.DatabaseFileName)));
     }
 
     [Fact]
@@ -80,6 +85,22 @@ public class CommandTests
 
         Assert.Equal(1, Run<RestoreCommand>([Path.Combine(dir, "missing.zip"), "/d:" + dir]));
         Assert.Equal(1, Run<RestoreCommand>([backup, "/d:" + dir]));
+        Assert.Equal("current", ReadDatabase(Path.Combine(dir, "ManicTimeCore.db")));
+
+        // A damaged reports entry fails after the core database is extracted: the current one comes back.
+        var damaged = Path.Combine(dir, "damaged.zip");
+        CreateDatabase(Path.Combine(dir, "core.db"), "backup core");
+        using (var zip = ZipFile.Open(damaged, ZipArchiveMode.Create))
+        {
+            zip.CreateEntryFromFile(Path.Combine(dir, "core.db"), "ManicTimeCore.db");
+            using var reports = new StreamWriter(zip.CreateEntry("ManicTimeReports.db").Open());
+            reports.Write(string.Concat(Enumerable.Repeat("reports ", 500)));
+        }
+        var bytes = File.ReadAllBytes(damaged);
+        var name = System.Text.Encoding.ASCII.GetBytes("ManicTimeReports.db");
+        bytes[bytes.AsSpan().IndexOf(name) + name.Length] = 0x07; // a reserved deflate block type
+        File.WriteAllBytes(damaged, bytes);
+        Assert.Equal(1, Run<RestoreCommand>([damaged, "/d:" + dir]));
         Assert.Equal("current", ReadDatabase(Path.Combine(dir, "ManicTimeCore.db")));
         Assert.Equal(1, Run<RestoreCommand>([backup, "/x:1"]));
         Assert.Equal(1, Run<RestoreCommand>([]));

@@ -81,7 +81,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 {
                 }
 
-                string restriction = "[End] <= '" + to.ToString("G") + "' AND [Start] >= '" + from.ToString("G") + "'";
+                string restriction = "[Start] <= '" + to.ToString("G") + "' AND [End] >= '" + from.ToString("G") + "'";
 
                 foreach (OutlookCalendar outlookCalendar in outlookCalendars)
                 {
@@ -181,6 +181,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         Marshal.ReleaseComObject(oItemFilteredByDate);
                         oItemFilteredByDate = GetProperty(oItemsFilteredByDate, "GetNext", BindingFlags.InvokeMethod);
                     }
+                    Marshal.ReleaseComObject(oItemsFilteredByDate);
                     Marshal.ReleaseComObject(oItems);
                     Marshal.ReleaseComObject(oFolder);
                 }

@@ -56,8 +56,8 @@ DocumentInfo GetDocumentInfo()
 		else
 		{
 			AcroPDDoc = InvokeMember( AcroAVDoc, "GetPDDoc", System.Reflection.BindingFlags.InvokeMethod );
-			AcroPDDocObject = InvokeMember( AcroPDDoc, "PDDOC_MEMBER_NAME", System.Reflection.BindingFlags.InvokeMethod );
-			AcroUnknown = InvokeMember( AcroPDDocObject, "GetFileName", System.Reflection.BindingFlags.GetProperty );
+			AcroPDDocObject = InvokeMember( AcroPDDoc, "GetJSObject", System.Reflection.BindingFlags.InvokeMethod );
+			AcroUnknown = InvokeMember( AcroPDDocObject, "path", System.Reflection.BindingFlags.GetProperty );
 
 			string documentName;
 

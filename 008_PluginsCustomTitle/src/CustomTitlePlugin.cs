@@ -56,8 +56,8 @@ public class CustomTitlePlugin : IDisposable
             
             if (!File.Exists(localRulesPath))
             {
-                File.Move(exampleSourcePath, localRulesPath);
                 CreateDirIfNotExists(localRulesPath);
+                File.Move(exampleSourcePath, localRulesPath);
             }
             else
             {
@@ -83,8 +83,8 @@ public class CustomTitlePlugin : IDisposable
                 return;
             
             // Create an example file
-            File.WriteAllText(localRulesPath, Resource.ManicTime_TitleAndExecutableRulesExample);
             CreateDirIfNotExists(localRulesPath);
+            File.WriteAllText(localRulesPath, Resource.ManicTime_TitleAndExecutableRulesExample);
             ApplicationLog.WriteInfo("Example file for custom titles created: {0}", localRulesPath);
         }
         catch (Exception ex)

@@ -249,7 +249,7 @@ namespace Plugins.CustomTitle
                 });
 
                 return content
-                    .Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries)
+                    .Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries)
                     .Where(x => !x.StartsWith("#") && x.IndexOfAny(new[] { '\t' }) > 0)
                     .Select(x =>
                     {

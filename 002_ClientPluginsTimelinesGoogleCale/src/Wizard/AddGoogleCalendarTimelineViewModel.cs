@@ -129,7 +129,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName)
                     ? Translation.Current["Plugin_GoogleTimeline_Name"]
                     : State.EditedTimeline.DisplayName;
-                await Refresh();
+                try
+                {
+                    await Refresh();
+                }
+                catch (Exception exception)
+                {
+                    Error = exception;
+                }
             }
 
             AuthorizeCommand.CanExecute = State.EditedTimeline == null;
@@ -240,7 +247,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             timeline.DisplayName = !string.IsNullOrEmpty(Title) ? Title : Translation.Current["Plugin_GoogleTimeline_Name"];
             timeline.UpdateInterval = TimeSpan.FromMinutes(5);
 
-            var selectedCalendarIds = CalendarList
+            var selectedCalendarIds = (CalendarList ?? Array.Empty<GoogleCalendarListItem>())
                 .Where(c => c.IsChecked)
                 .Select(c => c.Id)
                 .ToArray();

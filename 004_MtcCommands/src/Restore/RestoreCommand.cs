@@ -108,10 +108,11 @@ public class RestoreCommand : ICommand
             }
             catch (Exception)
             {
-                File.Move(temporaryDatabasePath, databasePath);
+                if (File.Exists(temporaryDatabasePath))
+                    File.Move(temporaryDatabasePath, databasePath, true);
 
                 if (File.Exists(temporaryReportsDatabasePath))
-                    File.Move(temporaryReportsDatabasePath, reportsDatabasePath);
+                    File.Move(temporaryReportsDatabasePath, reportsDatabasePath, true);
 
                 Output.WriteLine("Current databases moved back to original location.");
 
@@ -138,14 +139,14 @@ public class RestoreCommand : ICommand
 
         try
         {
-            if (!MoveDatabaseFile(databasePath, temporaryDatabasePath, "core"))
+            if (File.Exists(databasePath) && !MoveDatabaseFile(databasePath, temporaryDatabasePath, "core"))
             {
                 Output.WriteLine("Error restoring core database.");
                 hasError = true;
                 return false;
             }
 
-            newDatabaseFile = temporaryDatabasePath;
+            newDatabaseFile = File.Exists(temporaryDatabasePath) ? temporaryDatabasePath : null;
 
             if (File.Exists(reportsDatabasePath))
             {
@@ -158,6 +159,11 @@ public class RestoreCommand : ICommand
 
                 newReportsDatabaseFile = temporaryReportsDatabasePath;
             }
+        }
+        catch
+        {
+            hasError = true;
+            throw;
         }
         finally
         {

@@ -57,6 +57,7 @@ public class Office365Authentication
         catch (Exception ex)
         {
             ApplicationLog.WriteError(ex);
+            throw;
         }
     }
 
