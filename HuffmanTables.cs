@@ -4,34 +4,34 @@
 /// </summary>
 internal static class HuffmanTables
 {
-    public static bq lg => throw Hidden();
-    public static int[] lh => throw Hidden();
-    public static int[] lk => throw Hidden();
-    public static int[] ll => throw Hidden();
+    public static HuffmanCodes FixedCodes => throw Hidden();
+    public static int[] CodeLengthOrder => throw Hidden();
+    public static int[] DistanceBases => throw Hidden();
+    public static int[] DistanceExtraBits => throw Hidden();
 
-    public static bq lq(CodeEntry[] literalCodes, CodeEntry[] distanceCodes) => throw Hidden();
+    public static HuffmanCodes BuildCodes(CodeEntry[] literalCodes, CodeEntry[] distanceCodes) => throw Hidden();
 
-    public static void lt(int symbol, out int baseLength, out int extraBits) => throw Hidden();
+    public static void GetLengthBase(int symbol, out int baseLength, out int extraBits) => throw Hidden();
 
-    public static CodeEntry[] lo(int[] codeLengths) => throw Hidden();
+    public static CodeEntry[] CodesFromLengths(int[] codeLengths) => throw Hidden();
 
-    public static HuffmanTree lr(CodeEntry[] codes) => throw Hidden();
+    public static HuffmanTree BuildTree(CodeEntry[] codes) => throw Hidden();
 
-    public static void lp(CodeEntry[] codes) => throw Hidden();
+    public static void AssignCodes(CodeEntry[] codes) => throw Hidden();
 
     private static NotSupportedException Hidden() => new("The decoder's tables are hidden and are not rebuilt.");
 }
 
-internal sealed class bq
+internal sealed class HuffmanCodes
 {
-    public HuffmanTree mr;
-    public HuffmanTree ms;
+    public HuffmanTree LiteralTree;
+    public HuffmanTree DistanceTree;
 }
 
 internal sealed class HuffmanTree
 {
-    public bool mn;
-    public int mo;
-    public HuffmanTree mp;
-    public HuffmanTree mq;
+    public bool IsLeaf;
+    public int Symbol;
+    public HuffmanTree Zero;
+    public HuffmanTree One;
 }

@@ -5,7 +5,7 @@ using System.Security.Cryptography;
 
 /// <summary>
 /// Streaming decoder for a deflate-like format with a 4-bit block type: 3 is stored, 7 takes its
-/// codes from HuffmanTables.lg, and 8 reads them from the stream.
+/// codes from HuffmanTables.FixedCodes, and 8 reads them from the stream.
 /// </summary>
 internal sealed class InflateUtil
 {
@@ -109,7 +109,7 @@ internal sealed class InflateUtil
     public sealed class InflateStream
     {
         private BitReader bitReader;
-        private bq codes;
+        private HuffmanCodes codes;
         private bool finalBlockRead;
         private int storedRemaining;
         private long blockStartBit;
@@ -199,7 +199,7 @@ internal sealed class InflateUtil
             else if (blockType == 7)
             {
                 storedRemaining = 0;
-                codes = HuffmanTables.lg;
+                codes = HuffmanTables.FixedCodes;
                 blockEnded = false;
             }
             else if (blockType == 8)
@@ -208,7 +208,7 @@ internal sealed class InflateUtil
                 CodeEntry[] distanceCodes;
                 ReadDynamicCodes(bitReader, out literalCodes, out distanceCodes);
                 storedRemaining = 0;
-                codes = HuffmanTables.lq(literalCodes, distanceCodes);
+                codes = HuffmanTables.BuildCodes(literalCodes, distanceCodes);
                 blockEnded = false;
             }
 
@@ -244,7 +244,7 @@ internal sealed class InflateUtil
 
                 while (count > 0)
                 {
-                    int symbol = DecodeSymbol(bitReader, codes.mr);
+                    int symbol = DecodeSymbol(bitReader, codes.LiteralTree);
                     // Symbol 256 ends the block; blockEnded stays set, so later calls return 0 and
                     // trigger a new header.
                     blockEnded = symbol == 256;
@@ -264,7 +264,7 @@ internal sealed class InflateUtil
                     if (symbol <= 285)
                     {
                         int length = ReadLength(bitReader, symbol);
-                        distance = ReadDistance(bitReader, codes.ms);
+                        distance = ReadDistance(bitReader, codes.DistanceTree);
                         // The whole match length is held here; CopyMatch writes what fits and
                         // leaves the rest pending.
                         pendingLength = length;
@@ -328,22 +328,22 @@ internal sealed class InflateUtil
 
         private static int DecodeSymbol(BitReader reader, HuffmanTree node)
         {
-            while (node != null && !node.mn)
+            while (node != null && !node.IsLeaf)
             {
-                node = reader.ReadBits(1) > 0 ? node.mq : node.mp;
+                node = reader.ReadBits(1) > 0 ? node.One : node.Zero;
             }
 
-            return node.mo;
+            return node.Symbol;
         }
 
         /// <summary>
-        /// Extra bits are added to the base from HuffmanTables.lt, least significant bit first.
+        /// Extra bits are added to the base from HuffmanTables.GetLengthBase, least significant bit first.
         /// </summary>
         private static int ReadLength(BitReader reader, int symbol)
         {
             int baseLength;
             int extraBits;
-            HuffmanTables.lt(symbol, out baseLength, out extraBits);
+            HuffmanTables.GetLengthBase(symbol, out baseLength, out extraBits);
             if (extraBits > 0)
             {
                 return baseLength + reader.ReadBits(extraBits);
@@ -355,8 +355,8 @@ internal sealed class InflateUtil
         private static int ReadDistance(BitReader reader, HuffmanTree tree)
         {
             int code = DecodeSymbol(reader, tree);
-            int baseDistance = HuffmanTables.lk[code];
-            int extraBits = HuffmanTables.ll[code];
+            int baseDistance = HuffmanTables.DistanceBases[code];
+            int extraBits = HuffmanTables.DistanceExtraBits[code];
 
             if (extraBits <= 0)
             {
@@ -373,7 +373,7 @@ internal sealed class InflateUtil
             int literalCount = reader.ReadBits(5) + 257;
             int distanceCount = reader.ReadBits(5) + 1;
             int codeLengthCount = reader.ReadBits(4) + 4;
-            int[] order = HuffmanTables.lh;
+            int[] order = HuffmanTables.CodeLengthOrder;
             int[] codeLengthLengths = new int[19];
 
             for (int i = 0; i < codeLengthCount; i++)
@@ -382,7 +382,7 @@ internal sealed class InflateUtil
                 codeLengthLengths[order[i]] = reader.ReadBits(3);
             }
 
-            HuffmanTree codeLengthTree = HuffmanTables.lr(HuffmanTables.lo(codeLengthLengths));
+            HuffmanTree codeLengthTree = HuffmanTables.BuildTree(HuffmanTables.CodesFromLengths(codeLengthLengths));
             // Literal and distance lengths form one run, so a repeat code can cross from one part
             // into the other; they are split afterwards.
             int[] lengths = ReadCodeLengths(reader, codeLengthTree, literalCount + distanceCount);
@@ -393,7 +393,7 @@ internal sealed class InflateUtil
                 literalCodes[i].length = lengths[i];
             }
 
-            HuffmanTables.lp(literalCodes);
+            HuffmanTables.AssignCodes(literalCodes);
 
             distanceCodes = new CodeEntry[distanceCount];
             for (int i = 0; i < distanceCount; i++)
@@ -401,7 +401,7 @@ internal sealed class InflateUtil
                 distanceCodes[i].length = lengths[i + literalCount];
             }
 
-            HuffmanTables.lp(distanceCodes);
+            HuffmanTables.AssignCodes(distanceCodes);
         }
 
         /// <summary>
