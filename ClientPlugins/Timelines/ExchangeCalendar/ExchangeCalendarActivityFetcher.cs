@@ -18,21 +18,21 @@ public class ExchangeCalendarActivityFetcher :  IActivityFetcher
 {
     private readonly ITimelineEntityFactory timelineEntityFactory;
     private readonly Office365Credentials credentials;
-    private readonly Office365CalendarService office365CalenderService;
-    private readonly IPE iIpe;
+    private readonly Office365CalendarService office365CalendarService;
+    private readonly IPE ipe;
     private readonly GlobalAppSettings globalAppSettings;
 
     public ExchangeCalendarActivityFetcher(
         ITimelineEntityFactory timelineEntityFactory,
         Office365Credentials credentials,
-        Office365CalendarService office365CalenderService,
-        IPE iIpe,
+        Office365CalendarService office365CalendarService,
+        IPE ipe,
         GlobalAppSettings globalAppSettings)
     {
         this.timelineEntityFactory = timelineEntityFactory;
         this.credentials = credentials;
-        this.office365CalenderService = office365CalenderService;
-        this.iIpe = iIpe;
+        this.office365CalendarService = office365CalendarService;
+        this.ipe = ipe;
         this.globalAppSettings = globalAppSettings;
     }
 
@@ -57,8 +57,8 @@ public class ExchangeCalendarActivityFetcher :  IActivityFetcher
                 () => timelineEntityFactory.Create<Activity>(timeline),
                 date.AsStartDateTime(dayStartShift),
                 date.AsEndDateTime(dayStartShift),
-                office365CalenderService,
-                iIpe.DOrNull,
+                office365CalendarService,
+                ipe.DOrNull,
                 dayStartShift)
             .OrderBy(a => a.EndTime))
         {

@@ -18,14 +18,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar;
 public class ExchangeCalendarDayViewLoader(
     ITimelineEntityFactory timelineEntityFactory,
     Office365Credentials credentials,
-    Office365CalendarService office365CalenderService,
-    IPE iIpe,
+    Office365CalendarService office365CalendarService,
+    IPE ipe,
     GlobalAppSettings globalAppSettings) : IDayViewLoader
 {
     private readonly ITimelineEntityFactory timelineEntityFactory = timelineEntityFactory;
-    private readonly Office365CalendarService office365CalenderService = office365CalenderService;
+    private readonly Office365CalendarService office365CalendarService = office365CalendarService;
     private readonly Office365Credentials credentials = credentials;
-    private readonly IPE iIpe = iIpe;
+    private readonly IPE ipe = ipe;
     private readonly GlobalAppSettings globalAppSettings = globalAppSettings;
 
     public void BeginLoad(
@@ -50,8 +50,8 @@ public class ExchangeCalendarDayViewLoader(
                     () => timelineEntityFactory.Create<Activity>(timeline),
                     fromLocalTime,
                     toLocalTime,
-                    office365CalenderService,
-                    iIpe.DOrNull,
+                    office365CalendarService,
+                    ipe.DOrNull,
                     globalAppSettings.GetSnapshot().GetDayStartShift());
 
                 onLoadComplete(

@@ -23,7 +23,7 @@ public static class ExchangeCalendarImporter
         Func<Activity> getNewActivity,
         DateTime from,
         DateTime to,
-        Office365CalendarService office365CalenderService,
+        Office365CalendarService office365CalendarService,
         Func<string, string> decryptPassword,
         TimeSpan dayStartShift)
     {
@@ -49,11 +49,11 @@ public static class ExchangeCalendarImporter
 
         if (timeline.AccessToken is not null)
         {
-            var calendarsWithItems = office365CalenderService
+            var calendarsWithItems = office365CalendarService
                 .GetSelectedCalendarsWithItems(from.AddDays(-1), to.AddDays(1), timeline)
                 .ToArrayAsync().Result;
 
-            var timezoneSetting = office365CalenderService.GetTimezoneSetting(timeline).Result;
+            var timezoneSetting = office365CalendarService.GetTimezoneSetting(timeline).Result;
 
             return GetEvents(
                 getNewActivity,

@@ -29,29 +29,29 @@ public class ExchangeCalendarPlugin
     {
         var timelineType = new TimelineType(
                     pluginContext.Spec,
-                    name: "ManicTime/ExchangeCalendar",
+                    name: ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
                     getDefaultDisplayName: () => translator.GetTranslation("Exchange"))
                 .WithAllowMultipleInstances(true);
 
         timelineTypeRegistry.RegisterTimelineFactory(
-            "ManicTime/ExchangeCalendar",
+            ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
             () => new ExchangeCalendarTimeline(
                 timelineType: timelineType,
-                typeName: "ManicTime/ExchangeCalendar",
+                typeName: ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
                 genericTypeName: "Exchange",
                 getDefaultDisplayName: t => t.TimelineType.GetDefaultDisplayName()));
 
         timelineTypeRegistry.RegisterTimeline(timelineType);
 
         timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>(
-            "ManicTime/ExchangeCalendar",
+            ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
             () => new SingleGroupActivity());
 
-        sourceTypeRegistry.RegisterDayViewLoader("ManicTime/ExchangeCalendar", loader);
-        sourceTypeRegistry.RegisterAddTimelineViewModelFactory("ManicTime/ExchangeCalendar", createAddExchangeCalendarSourceTimelineViewModel);
-        sourceTypeRegistry.RegisterActivityFetcher("ManicTime/ExchangeCalendar", exchangeCalendarActivityFetcher);
+        sourceTypeRegistry.RegisterDayViewLoader(ExchangeCalendarLoaderPluginConstants.SourceTypeName, loader);
+        sourceTypeRegistry.RegisterAddTimelineViewModelFactory(ExchangeCalendarLoaderPluginConstants.SourceTypeName, createAddExchangeCalendarSourceTimelineViewModel);
+        sourceTypeRegistry.RegisterActivityFetcher(ExchangeCalendarLoaderPluginConstants.SourceTypeName, exchangeCalendarActivityFetcher);
         sourceTypeRegistry.RegisterSourceType(new SourceType(
-            name: "ManicTime/ExchangeCalendar",
+            name: ExchangeCalendarLoaderPluginConstants.SourceTypeName,
             getAddTimelineDisplayName: () => translator.GetTranslation("ManicTime.Plugin.ExchangeCalendar.AddTimeline.DisplayName"),
             maxTimelineCount: 4)
             .WithHelpTopic(WebTopics.HelpAddExchangeTimeline)

@@ -40,8 +40,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 				    () => timelineEntityFactory.Create<Group>(timeline),
 					() => timelineEntityFactory.Create<Activity>(timeline),
 					googleCalendarTimeline.CalendarsToShow,
-				    i.AsStartDateTime((TimeSpan)dayStartShift),
-				    i.AsEndDateTime((TimeSpan)dayStartShift));
+				    i.AsStartDateTime(dayStartShift),
+				    i.AsEndDateTime(dayStartShift));
 
 				foreach (var googleCalendarActivity in activities.OrderByDescending(a => a.EndTime))
 				{

@@ -49,14 +49,12 @@ public class GoogleCalendarImporter
                             return true;
                         }
 
-                        DateTimeOffset endTime = calendarEvent.EndTime;
-                        if (endTime.DateTime.FromUnshiftedDateTime() <= from.AsStartDate(dayStartShift))
+                        if (calendarEvent.EndTime.DateTime.FromUnshiftedDateTime() <= from.AsStartDate(dayStartShift))
                         {
                             return false;
                         }
 
-                        endTime = calendarEvent.StartTime;
-                        return endTime.DateTime.FromUnshiftedDateTime() < to.AsStartDate(dayStartShift);
+                        return calendarEvent.StartTime.DateTime.FromUnshiftedDateTime() < to.AsStartDate(dayStartShift);
                     })
                     .Select(calendarEvent =>
                     {

@@ -59,11 +59,11 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                 OutlookGroups groups = new OutlookGroups();
 
-                object calendarsObj = GetProperty(outlookApp, "GetNamespace", BindingFlags.InvokeMethod, "MAPI");
+                object mapiNamespace = GetProperty(outlookApp, "GetNamespace", BindingFlags.InvokeMethod, "MAPI");
 
                 try
                 {
-                    object oCategories = GetProperty(calendarsObj, "Categories", BindingFlags.GetProperty);
+                    object oCategories = GetProperty(mapiNamespace, "Categories", BindingFlags.GetProperty);
                     foreach (object category in (System.Collections.IEnumerable)oCategories)
                     {
                         Group gr = getNewGroup();
@@ -87,7 +87,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 {
                     object oFolder;
                     if (outlookCalendar.OutlookCalendarId == null)//main calendar
-                        oFolder = GetProperty(calendarsObj, "GetDefaultFolder", BindingFlags.InvokeMethod, (int)OlDefaultFolders.olFolderCalendar);
+                        oFolder = GetProperty(mapiNamespace, "GetDefaultFolder", BindingFlags.InvokeMethod, (int)OlDefaultFolders.olFolderCalendar);
                     else
                         oFolder = GetProperty(mapi, "GetFolderFromID", BindingFlags.InvokeMethod, outlookCalendar.OutlookCalendarId);
 
@@ -146,7 +146,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                                 res.Group = createdGroup[groupName.ToLower()];
                             }
 
-                            string oItemFilteredByDateBody = string.IsNullOrEmpty(body) &&
+                            string description = string.IsNullOrEmpty(body) &&
                                               string.IsNullOrEmpty(location) ? "" :
                                               !string.IsNullOrEmpty(body) &&
                                               !string.IsNullOrEmpty(location) ?
@@ -156,9 +156,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                                               "Description: " + body :
                                               location;
 
-                            res.TooltipDescription = oItemFilteredByDateBody;
-
-                            string description = oItemFilteredByDateBody;
+                            res.TooltipDescription = description;
 
                             res.DetailsDescription = ActivityReportActivityDisplayExtensions.GetPluginDetailsDescription(res.DisplayName, description);
                             res.TooltipDescription = ActivityReportActivityDisplayExtensions.GetPluginTooltipDescription(res.DisplayName, description);
@@ -186,7 +184,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     Marshal.ReleaseComObject(oFolder);
                 }
 
-                Marshal.ReleaseComObject(calendarsObj);
+                Marshal.ReleaseComObject(mapiNamespace);
                 Marshal.ReleaseComObject(mapi);
 
                 return retList.ToArray();
@@ -210,14 +208,14 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                 outlookApp = Activator.CreateInstance(type);
 
-                object calendarsObj = GetProperty(outlookApp, StringTable.GetString(28083), BindingFlags.GetProperty);
+                object mapiNamespace = GetProperty(outlookApp, StringTable.GetString(28083), BindingFlags.GetProperty);
 
-                var getAllFolders = GetProperty(calendarsObj, "Folders", BindingFlags.GetProperty);
+                var rootFolders = GetProperty(mapiNamespace, "Folders", BindingFlags.GetProperty);
                 var retList = new List<OutlookCalendarFolder>();
-                AddSubFolders(retList, "", getAllFolders, 0);
+                AddSubFolders(retList, "", rootFolders, 0);
 
-                Marshal.ReleaseComObject(calendarsObj);
-                Marshal.ReleaseComObject(getAllFolders);
+                Marshal.ReleaseComObject(mapiNamespace);
+                Marshal.ReleaseComObject(rootFolders);
 
                 return retList;
             }
@@ -230,22 +228,22 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
         private static void AddSubFolders(List<OutlookCalendarFolder> list, string parentFolderName, object folder, int folderLoopLevelIndex)
         {
-            object subFolderIterator = GetProperty(folder, "GetFirst", BindingFlags.InvokeMethod);
+            object subFolder = GetProperty(folder, "GetFirst", BindingFlags.InvokeMethod);
 
-            while (subFolderIterator != null)
+            while (subFolder != null)
             {
                 try
                 {
-                    object folderType = GetProperty(subFolderIterator, "DefaultItemType", BindingFlags.GetProperty);
-                    object name = GetProperty(subFolderIterator, "Name", BindingFlags.GetProperty);
+                    object folderType = GetProperty(subFolder, "DefaultItemType", BindingFlags.GetProperty);
+                    object name = GetProperty(subFolder, "Name", BindingFlags.GetProperty);
                     if ((int)folderType == 1)//just display calendars
                     {
-                        object id = GetProperty(subFolderIterator, "EntryID", BindingFlags.GetProperty);
+                        object id = GetProperty(subFolder, "EntryID", BindingFlags.GetProperty);
 
                         list.Add(new OutlookCalendarFolder() { Name = !string.IsNullOrEmpty(parentFolderName) ? parentFolderName + "/" + name?.ToString() : name.ToString(), Id = id.ToString() });
                     }
 
-                    object folders = GetProperty(subFolderIterator, "Folders", BindingFlags.GetProperty);
+                    object folders = GetProperty(subFolder, "Folders", BindingFlags.GetProperty);
                     if (!((int)folderType != 1 && folderLoopLevelIndex > 1))
                         AddSubFolders(list, !string.IsNullOrEmpty(parentFolderName) ? parentFolderName + "/" + name?.ToString() : name.ToString(), folders, folderLoopLevelIndex + 1);
                     Marshal.ReleaseComObject(folders);
@@ -256,8 +254,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 }
                 finally
                 {
-                    Marshal.ReleaseComObject(subFolderIterator);
-                    subFolderIterator = GetProperty(folder, "GetNext", BindingFlags.InvokeMethod);
+                    Marshal.ReleaseComObject(subFolder);
+                    subFolder = GetProperty(folder, "GetNext", BindingFlags.InvokeMethod);
                 }
 
             }

@@ -12,7 +12,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
     [Plugin]
     public class OutlookCalendarPlugin
     {
-        private const string SettingsConstName = "ManicTime.Plugin.OutlookCalendar.Name";
+        private const string NameTranslationKey = "ManicTime.Plugin.OutlookCalendar.Name";
         public const string SourceTypeName = "ManicTime/OutlookCalendar";
         public const string TimelineTypeName = "ManicTime/OutlookCalendar";
 
@@ -28,7 +28,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             var timelineType = new TimelineType(
                         pluginContext.Spec,
                         name: TimelineTypeName,
-                        getDefaultDisplayName: () => translator.GetTranslation(SettingsConstName))
+                        getDefaultDisplayName: () => translator.GetTranslation(NameTranslationKey))
                     .WithAllowMultipleInstances(true);
 
             timelineTypeRegistry.RegisterTimelineFactory(
@@ -46,7 +46,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             sourceTypeRegistry.RegisterActivityFetcher(SourceTypeName, outlookCalendarActivityFetcher);
             sourceTypeRegistry.RegisterSourceType(new SourceType(
                 name: SourceTypeName,
-                getAddTimelineDisplayName: () => translator.GetTranslation(SettingsConstName),
+                getAddTimelineDisplayName: () => translator.GetTranslation(NameTranslationKey),
                 maxTimelineCount: 4));
         }
     }

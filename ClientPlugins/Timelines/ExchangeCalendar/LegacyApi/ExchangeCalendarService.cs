@@ -47,12 +47,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
             request.ParentFolderIds = new DistinguishedFolderIdType[] { new DistinguishedFolderIdType() };
             ((DistinguishedFolderIdType) request.ParentFolderIds[0]).Id = DistinguishedFolderIdNameType.calendar;
 
-            var rsp = new ItemResponseShapeType
+            request.ItemShape = new ItemResponseShapeType
             {
                 BaseShape = DefaultShapeNamesType.Default
             };
-
-            request.ItemShape = rsp;
             request.Item = calendar;
 
             var response = client.FindItem(new FindItemRequest(null, null, null, null, DateTimePrecisionType.Seconds, null, request));

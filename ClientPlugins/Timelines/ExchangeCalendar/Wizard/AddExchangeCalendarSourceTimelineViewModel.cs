@@ -58,12 +58,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             ITimelineFactory timelineFactory,
             Office365Credentials credentials,
             Office365Authentication authentication,
-            Office365CalendarService office365CalenderService)
+            Office365CalendarService office365CalendarService)
         {
             _timelineFactory = timelineFactory;
             _credentials = credentials;
             _authentication = authentication;
-            _office365CalendarService = office365CalenderService;
+            _office365CalendarService = office365CalendarService;
             Name = Translation.Current["Exchange Online"];
             Title = Translation.Current["Exchange Online"];
             UpdateInterval = "300";

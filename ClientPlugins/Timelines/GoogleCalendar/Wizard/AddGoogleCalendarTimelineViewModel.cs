@@ -147,7 +147,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             try
             {
                 IsRefreshing = true;
-                _tokenSource = new System.Threading.CancellationTokenSource();
+                _tokenSource = new CancellationTokenSource();
                 ShowCancelButton = true;
                 await AuthorizeAndSetAsync(_tokenSource.Token);
             }
@@ -180,8 +180,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
         private async Task<bool> AuthorizeAndSetAsync(CancellationToken ct)
         {
-            var credentials = await _googleCalendarService.GetCredentialsAsync(SecretId, ct);
-            _credential = credentials;
+            _credential = await _googleCalendarService.GetCredentialsAsync(SecretId, ct);
             return _credential != null;
         }
 
