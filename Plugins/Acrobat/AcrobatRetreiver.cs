@@ -38,8 +38,8 @@ DocumentInfo GetDocumentInfo()
 	dynamic AcroApp = null;
 	dynamic AcroAVDoc = null;
 	dynamic AcroPDDoc = null;
-	dynamic AcroPDDocObject = null;
-	dynamic AcroUnknown = null;
+	dynamic AcroJSObject = null;
+	dynamic AcroPath = null;
 
 	try
 	{
@@ -56,14 +56,14 @@ DocumentInfo GetDocumentInfo()
 		else
 		{
 			AcroPDDoc = InvokeMember( AcroAVDoc, "GetPDDoc", System.Reflection.BindingFlags.InvokeMethod );
-			AcroPDDocObject = InvokeMember( AcroPDDoc, "GetJSObject", System.Reflection.BindingFlags.InvokeMethod );
-			AcroUnknown = InvokeMember( AcroPDDocObject, "path", System.Reflection.BindingFlags.GetProperty );
+			AcroJSObject = InvokeMember( AcroPDDoc, "GetJSObject", System.Reflection.BindingFlags.InvokeMethod );
+			AcroPath = InvokeMember( AcroJSObject, "path", System.Reflection.BindingFlags.GetProperty );
 
 			string documentName;
 
-			if( AcroUnknown != null )
+			if( AcroPath != null )
 			{
-				documentName = AcroUnknown.ToString();
+				documentName = AcroPath.ToString();
 
 				if( documentName.StartsWith( "/" ) )
 				{
@@ -89,8 +89,8 @@ DocumentInfo GetDocumentInfo()
 	}
 	finally
 	{
-		if( AcroPDDocObject != null )
-			System.Runtime.InteropServices.Marshal.ReleaseComObject( AcroPDDocObject );
+		if( AcroJSObject != null )
+			System.Runtime.InteropServices.Marshal.ReleaseComObject( AcroJSObject );
 		if( AcroPDDoc != null )
 			System.Runtime.InteropServices.Marshal.ReleaseComObject( AcroPDDoc );
 		if( AcroAVDoc != null )

@@ -19,17 +19,17 @@ public class CustomTitlePlugin : IDisposable
     {
         _jumpListRecentFileRetriever = jumpListRecentFileRetriever;
         _customTitleRetreiver = customTitleRetreiver;
-        var appGroupsSettings = appSettings.GetSnapshot();
+        var appSettingsSnapshot = appSettings.GetSnapshot();
 
         const string exampleFileName = "ManicTime_TitleAndExecutableRulesExample.xml";
         var localRulesPath = _customTitleRetreiver.GetLocalRulesFilePath();
-        var exampleSourcePath = Path.Combine(appGroupsSettings.DataDir(), exampleFileName);
+        var exampleSourcePath = Path.Combine(appSettingsSnapshot.DataDir(), exampleFileName);
         MigrateOrCreateExampleFile(exampleSourcePath, localRulesPath);
 
         _subscription = appSettings.SafeSubscribe(OnAppSettingsUpdated);
-        OnAppSettingsUpdated(appGroupsSettings);
+        OnAppSettingsUpdated(appSettingsSnapshot);
 
-        ImportSharedRulesIfExists(_customTitleRetreiver.GetLocalRulesFilePath());
+        CreateExampleFileIfNotExists(_customTitleRetreiver.GetLocalRulesFilePath());
     }
 
     private void OnAppSettingsUpdated(IGlobalAppSettingsSnapshot appSettings)
@@ -75,7 +75,7 @@ public class CustomTitlePlugin : IDisposable
         }
     }
 
-    private void ImportSharedRulesIfExists(string localRulesPath)
+    private void CreateExampleFileIfNotExists(string localRulesPath)
     {
         try
         {

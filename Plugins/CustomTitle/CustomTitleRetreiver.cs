@@ -175,12 +175,11 @@ namespace Plugins.CustomTitle
         private bool GetTitle(string baseTitle, string regexTitle, string replacementString, out string title)
         {
             int count = 0;
-            var match = Regex.Replace(baseTitle, regexTitle, m =>
+            title = Regex.Replace(baseTitle, regexTitle, m =>
             {
                 count++;
                 return m.Result(replacementString);
             });
-            title = match;
             return count > 0;
         }
 

@@ -209,9 +209,9 @@ public class RestoreCommand : ICommand
         return false;
     }
 
-    private void RestoreArchive(RestoreCommandArguments backupFilePath, string databasePath, string reportsDatabasePath, string? screenshotDirectory)
+    private void RestoreArchive(RestoreCommandArguments arguments, string databasePath, string reportsDatabasePath, string? screenshotDirectory)
     {
-        using var fileStream = File.OpenRead(backupFilePath.BackupFilePath);
+        using var fileStream = File.OpenRead(arguments.BackupFilePath);
         using var archive = new ZipArchive(fileStream, ZipArchiveMode.Read);
 
         ZipArchiveEntry? coreDatabaseEntry = null;
@@ -241,9 +241,9 @@ public class RestoreCommand : ICommand
         if (coreDatabaseEntry == null)
             throw new ArgumentException("Invalid Backup data, core database not found.");
 
-        var setN = screenshotsDirectoryEntries.Any() && !string.IsNullOrEmpty(screenshotDirectory);
+        var restoreScreenshots = screenshotsDirectoryEntries.Any() && !string.IsNullOrEmpty(screenshotDirectory);
 
-        if (setN)
+        if (restoreScreenshots)
         {
             try
             {
@@ -270,8 +270,8 @@ public class RestoreCommand : ICommand
             reportsEntry.ExtractToFile(reportsDatabasePath);
         }
 
-        if (setN)
-            RestoreScreenshots(backupFilePath, screenshotsDirectoryEntries);
+        if (restoreScreenshots)
+            RestoreScreenshots(arguments, screenshotsDirectoryEntries);
     }
 
     private void RestoreScreenshots(RestoreCommandArguments arguments, List<ZipArchiveEntry> screenshotsDirectoryEntries)
